@@ -1,0 +1,124 @@
+using System.IO;
+
+namespace Zennetec.Services.DmsService.FileSync.Helpers
+{
+    public static class DataHelper
+    {
+        //Folder for the application's files
+        public static string GetDataFolder()
+        {
+            //Folder location
+            var mydocs = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".prostream");
+
+            //Create folder if not exists
+            if (!System.IO.Directory.Exists(mydocs))
+            {
+                // CreateDirectory also creates any missing parent folders; the Exists check only
+                // skips the call when the folder is already there.
+                System.IO.Directory.CreateDirectory(mydocs);
+            }
+
+            return mydocs;
+        }
+
+        /// <summary>
+        /// Removes all files and subfolders of a folder
+        /// </summary>
+        /// <param name="path">Folder to clean</param>
+        /// <param name="keepFolder">The folder that should not be deleted</param>
+        public static void RemoveFolder(string path, string? keepFolder = null)
+        {
+            var files = Directory.GetFiles(path);
+            var folders = Directory.GetDirectories(path);
+
+            foreach (var file in files)
+            {
+                // Clearing attributes first lets read-only files be deleted, since File.Delete
+                // throws on a read-only file.
+                File.SetAttributes(file, FileAttributes.Normal);
+                File.Delete(file);
+            }
+
+            foreach (var subfolder in folders)
+            {
+                // The check is an exact string match, so keepFolder must be given in the same form
+                // Directory.GetDirectories returns (full path built from the same base path) or it
+                // will not be kept.
+                if (keepFolder != subfolder)
+                {
+                    RemoveFolder(subfolder, keepFolder);
+                }
+            }
+
+            // Deleting with recursive false only succeeds once the folder is empty; a kept
+            // subfolder makes this throw, so callers should pass keepFolder as the path or a
+            // direct child they want preserved with its parent.
+            if (keepFolder == null || keepFolder != path)
+            {
+                Directory.Delete(path, false);
+            }
+        }
+
+        /// <summary>
+        /// File copy with keeping the file attributes
+        /// </summary>
+        /// <param name="sourceDirName"></param>
+        /// <param name="destDirName"></param>
+        public static void DirectoryCopy(string sourceDirName, string destDirName)
+        {
+            DirectoryInfo diSource = new DirectoryInfo(sourceDirName);
+            DirectoryInfo[] dirs = diSource.GetDirectories();
+
+            DirectoryInfo diDest = Directory.CreateDirectory(destDirName);
+            diDest.Attributes = diSource.Attributes;
+
+            // Get the files in the directory and copy them to the new location.
+            FileInfo[] files = diSource.GetFiles();
+            foreach (FileInfo file in files)
+            {
+                string temppath = Path.Combine(destDirName, file.Name);
+                // Only one rename is tried: if "name - Copy.ext" also exists, CopyTo with
+                // overwrite false throws IOException.
+                if(File.Exists(temppath))
+                    temppath = Path.Combine(destDirName, Path.GetFileNameWithoutExtension(file.Name) + " - Copy" + Path.GetExtension(file.Name));
+
+                file.CopyTo(temppath, false);
+
+                // Attributes are reapplied after the copy so flags such as read-only or hidden
+                // match the source file.
+                File.SetAttributes(temppath, file.Attributes);
+            }
+
+            // Copy subdirectories and their contents to new location.
+            foreach (DirectoryInfo subdir in dirs)
+            {
+                string temppath = Path.Combine(destDirName, subdir.Name);
+                DirectoryCopy(subdir.FullName, temppath);
+            }
+        }
+
+        /// <summary>
+        /// Check if child path is a subfolder of parent path
+        /// </summary>
+        /// <param name="parentPath"></param>
+        /// <param name="childPath"></param>
+        /// <returns></returns>
+        public static bool IsSubfolder(string parentPath, string childPath)
+        {
+            var parent = new System.Uri(parentPath);
+
+            // Starts at the child's parent, so a path is never reported as a subfolder of itself.
+            for (var dir = new DirectoryInfo(childPath).Parent; dir != null; dir = dir.Parent)
+            {
+                // Uri equality compares the normalized paths, so separators and case of the scheme
+                // are handled, but a trailing separator on parentPath can make an otherwise equal
+                // folder not match.
+                if (System.Uri.TryCreate(dir.FullName, System.UriKind.RelativeOrAbsolute, out var child)
+                   && child == parent)
+                    return true;
+            }
+
+            return false;
+        }
+    }
+}
