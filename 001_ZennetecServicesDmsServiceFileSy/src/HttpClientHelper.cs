@@ -22,6 +22,10 @@ namespace Zennetec.Services.DmsService.FileSync
             //Polly
             services.RegisterRetryPolicy();
 
+            // Sign-in, shared by the controllers
+            services.AddSingleton(settings);
+            services.AddSingleton<AuthenticationService>();
+
             // Client
             services.AddHttpClient<IClientController, ClientController>(c => ConfigureHttpClient(c, settings.DmsBaseUri));
 

@@ -194,7 +194,7 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
         {
             Console.WriteLine($"Deleting folder {folder.FolderId}");
             // The local row is removed only after the remote delete reports success. Otherwise it
-            // stays and Error is returned.
+            // stays and RemoteError is returned.
             if (await _folderController.DeleteFolder(folder.FolderId))
             {
                 using (var context = new SyncContext())
@@ -202,9 +202,9 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                     context.Folders.Remove(folder);
                     await context.SaveChangesAsync();
                 }
-                return SyncResult.Success;
+                return SyncResult.Ok;
             }
-            return SyncResult.Error;
+            return SyncResult.RemoteError;
         }
 
         public async Task<Folder> ValidateFolder(string absolutePath, SyncSettings settings)
