@@ -113,12 +113,12 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                 // locally.
                 if (!firstSync)
                 {
-                    // Any local row whose parent is this folder but which is missing from the
-                    // remote listing is deleted from disk with all its contents, then dropped from
-                    // the database.
+                    // Any local row whose parent is this folder (for the project level, the
+                    // project root row) but which is missing from the remote listing is deleted
+                    // from disk with all its contents, then dropped from the database.
                     var syncedFolders = new HashSet<Guid>(folders.Select(f => f.FolderId));
                     //Remove non synced folders
-                    foreach (var nonSyncedFolder in context.Folders.Where(f => !syncedFolders.Contains(f.FolderId) && f.ParentFolderId == folder.FolderId))
+                    foreach (var nonSyncedFolder in context.Folders.Where(f => !syncedFolders.Contains(f.FolderId) && f.ParentFolderId == folderEntity.FolderId))
                     {
                         if (Directory.Exists(nonSyncedFolder.Path))
                         {
@@ -260,7 +260,7 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                         await _folderController.CreateFolder(folderId, folderName, parentFolderId, projectId, _tokenSource.Token);
 
                         //Create folder to SQLite
-                        var folder = new Folder { FolderId = folderId, Name = folderName, Path = folderPath, ParentFolderId = parentFolderId };
+                        var folder = new Folder { FolderId = folderId, Name = folderName, Path = folderPath, ParentFolderId = parentFolderId ?? projectId, ProjectId = projectId, SettingId = settings.SettingsId };
 
                         await context.AddAsync(folder);
 
@@ -273,7 +273,8 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                 }
                 else
                 {
-                    if (existingFolder != null)
+                    // The project root row stands for the project itself, not for a remote folder.
+                    if (existingFolder.FolderId != existingFolder.ProjectId)
                     {
                         var remoteFolder = await _folderController.GetFolder(existingFolder.FolderId, true);
                         if (remoteFolder == null)
