@@ -113,7 +113,7 @@ namespace Zennetec.Services.DmsService.FileSync.Helpers
                 // Uri equality compares the normalized paths, so separators and case of the scheme
                 // are handled, but a trailing separator on parentPath can make an otherwise equal
                 // folder not match.
-                if (System.Uri.TryCreate(dir.FullName, System.UriKind.RelativeOrAbsolute, out var child)
+                if (System.Uri.TryCreate(dir.FullName, System.UriKind.Absolute, out var child)
                    && child == parent)
                     return true;
             }
