@@ -28,7 +28,7 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
             using (var context = new SyncContext())
             {
                 Log.Debug("Syncing documents in local repo: " + setting.LocalRepoPath);
-                foreach (var folder in context.Folders.Where(x => x.SettingId == setting.SettingsId))
+                foreach (var folder in context.Folders.Where(x => x.SettingId == setting.SettingsId).ToList())
                 {
                     Log.Debug("Getting documents for folder " + folder.Path);
                     var documents = await _documentController.GetDocumentsInFolder(folder.FolderId, _tokenSource.Token);
