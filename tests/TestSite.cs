@@ -36,8 +36,6 @@ namespace Zennetec.Services.DmsService.FileSync.Tests
 
         public string Home { get; } = UseFreshHome();
 
-        public string Address { get; private set; }
-
         public ServiceProvider Services { get; private set; }
 
         public string LocalFolder => Path.Combine(Home, "sync");
@@ -47,8 +45,8 @@ namespace Zennetec.Services.DmsService.FileSync.Tests
             var site = new TestSite();
             site._server = DmsStub.Build(new[] { "--urls", "http://127.0.0.1:0" });
             await site._server.StartAsync();
-            site.Address = site._server.Urls.First();
-            site.Services = Example.Program.ComposeServices(new AuthSettings { DmsBaseUri = site.Address, ProjectBaseUri = site.Address, AuthorityUri = site.Address, UserName = "demo", Password = password });
+            var address = site._server.Urls.First();
+            site.Services = Example.Program.ComposeServices(new AuthSettings { DmsBaseUri = address, ProjectBaseUri = address, AuthorityUri = address, UserName = "demo", Password = password });
             return site;
         }
 

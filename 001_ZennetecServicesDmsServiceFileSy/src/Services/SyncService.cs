@@ -44,7 +44,7 @@ namespace Zennetec.Services.DmsService.FileSync.Services
             }
 
             var synced = new List<SyncSettings>();
-            foreach (var setting in settings.TakeWhile(s => !_stopped))
+            foreach (var setting in settings)
             {
                 if (!LibGit2Sharp.Repository.IsValid(setting.LocalRepoPath))
                 {
