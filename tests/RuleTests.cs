@@ -19,7 +19,7 @@ namespace Zennetec.Services.DmsService.FileSync.Tests
         {
             var home = TestSite.UseFreshHome();
             var root = Path.Combine(home, "root");
-            var kept = Path.Combine(root, "kept");
+            var kept = Path.Combine(root, "x", "kept");
             Directory.CreateDirectory(kept);
             Directory.CreateDirectory(Path.Combine(root, "other"));
             File.WriteAllText(Path.Combine(root, "a.txt"), "root file");
@@ -36,8 +36,8 @@ namespace Zennetec.Services.DmsService.FileSync.Tests
             Assert.Equal("already there", File.ReadAllText(Path.Combine(copy, "a.txt")));
             Assert.Equal("root file", File.ReadAllText(Path.Combine(copy, "a - Copy.txt")));
 
-            // Removing around a kept subfolder leaves the parent in place, so it throws at the end.
-            Record.Exception(() => DataHelper.RemoveFolder(root, kept));
+            // Removing around a kept folder leaves the folders that hold it in place.
+            DataHelper.RemoveFolder(root, kept);
             Assert.True(File.Exists(Path.Combine(kept, "b.txt")));
             Assert.False(File.Exists(Path.Combine(root, "a.txt")));
             Assert.False(Directory.Exists(Path.Combine(root, "other")));
@@ -53,6 +53,7 @@ namespace Zennetec.Services.DmsService.FileSync.Tests
 
             Assert.Equal(new[] { checkedParent, deep }, ViewModelsHelper.GetSelectedFoldersFromTree(tree));
             Assert.Same(deep, await ViewModelsHelper.FindFolder(tree, deep.FolderId));
+            Assert.Null(await ViewModelsHelper.FindFolder(tree, Guid.NewGuid()));
             Assert.Equal(6, ViewModelsHelper.ConvertTreeToList(tree).Count);
         }
 

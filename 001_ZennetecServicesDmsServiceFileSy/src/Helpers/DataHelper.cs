@@ -50,10 +50,9 @@ namespace Zennetec.Services.DmsService.FileSync.Helpers
                 }
             }
 
-            // Deleting with recursive false only succeeds once the folder is empty; a kept
-            // subfolder makes this throw, so callers should pass keepFolder as the path or a
-            // direct child they want preserved with its parent.
-            if (keepFolder == null || keepFolder != path)
+            // Deleting with recursive false only succeeds once the folder is empty, so the path
+            // and every folder that holds the kept folder stay.
+            if (keepFolder == null || (keepFolder != path && !IsSubfolder(path, keepFolder)))
             {
                 Directory.Delete(path, false);
             }
@@ -77,10 +76,10 @@ namespace Zennetec.Services.DmsService.FileSync.Helpers
             foreach (FileInfo file in files)
             {
                 string temppath = Path.Combine(destDirName, file.Name);
-                // Only one rename is tried: if "name - Copy.ext" also exists, CopyTo with
-                // overwrite false throws IOException.
-                if(File.Exists(temppath))
-                    temppath = Path.Combine(destDirName, Path.GetFileNameWithoutExtension(file.Name) + " - Copy" + Path.GetExtension(file.Name));
+                // A clash is renamed to "name - Copy.ext", then "name - Copy - Copy.ext" and so on,
+                // so CopyTo with overwrite false never meets an existing file.
+                while(File.Exists(temppath))
+                    temppath = Path.Combine(destDirName, Path.GetFileNameWithoutExtension(temppath) + " - Copy" + Path.GetExtension(file.Name));
 
                 file.CopyTo(temppath, false);
 
@@ -105,14 +104,13 @@ namespace Zennetec.Services.DmsService.FileSync.Helpers
         /// <returns></returns>
         public static bool IsSubfolder(string parentPath, string childPath)
         {
-            var parent = new System.Uri(parentPath);
+            var parent = new System.Uri(Path.TrimEndingDirectorySeparator(parentPath));
 
             // Starts at the child's parent, so a path is never reported as a subfolder of itself.
             for (var dir = new DirectoryInfo(childPath).Parent; dir != null; dir = dir.Parent)
             {
                 // Uri equality compares the normalized paths, so separators and case of the scheme
-                // are handled, but a trailing separator on parentPath can make an otherwise equal
-                // folder not match.
+                // are handled; parentPath's trailing separator was trimmed above.
                 if (System.Uri.TryCreate(dir.FullName, System.UriKind.Absolute, out var child)
                    && child == parent)
                     return true;

@@ -94,10 +94,9 @@ namespace Zennetec.Services.DmsService.FileSync.Helpers
         /// <returns></returns>
         public static Task<FolderDto> FindFolder(ObservableCollection<FolderDto> folders, Guid folderId)
         {
-            // Returns a null Task rather than a Task holding null, so awaiting the result throws
-            // NullReferenceException when folders is null or no id matches.
+            // Returns a Task holding null when folders is null or no id matches.
             if (folders == null)
-                return null;
+                return Task.FromResult<FolderDto>(null);
 
             // Breadth-first search: shallower folders are found before deeper ones with the same
             // id.
@@ -116,7 +115,7 @@ namespace Zennetec.Services.DmsService.FileSync.Helpers
                 }
             }
 
-            return null;
+            return Task.FromResult<FolderDto>(null);
         }
 
         /// <summary>
