@@ -6,6 +6,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 using Zennetec.Services.DmsService.FileSync.ApiControllers.Definitions;
+using Zennetec.Services.DmsService.FileSync.ApiControllers.Models;
+using Zennetec.Services.DmsService.FileSync.Application;
 using Zennetec.Services.DmsService.FileSync.Repository;
 using Zennetec.Services.DmsService.FileSync.Services;
 
@@ -142,6 +144,14 @@ namespace Zennetec.Services.DmsService.FileSync.Tests
             File.WriteAllText(Path.Combine(moved, "Reports", "status.txt"), "edited after the move");
             Assert.Single(await site.Sync());
             Assert.Equal(2, (await site.Get<IDocumentController>().GetDocument(TestSite.Status)).AmountOfVersions);
+
+            // A trailing separator names the same folder, so nothing moves.
+            await site.Choose("Harbour Bridge", moved + Path.DirectorySeparatorChar);
+            Assert.Equal("edited after the move", File.ReadAllText(Path.Combine(moved, "Reports", "status.txt")));
+
+            // Deselecting everything removes the saved settings.
+            await site.Get<ConfigurationService>().SaveSyncSettings(Array.Empty<SyncSettings>(), Array.Empty<SyncSettingDto>(), false);
+            Assert.Empty(await site.Sync());
         }
 
         [Fact]

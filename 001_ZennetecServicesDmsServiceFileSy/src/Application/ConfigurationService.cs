@@ -108,7 +108,7 @@ namespace Zennetec.Services.DmsService.FileSync.Application
         /// </summary>
         internal async Task SaveSyncSettings(IEnumerable<SyncSettings> settings, IEnumerable<SyncSettingDto> submittedSettings, bool addRootFolder)
         {
-            if (settings == null || !settings.Any())
+            if (settings == null)
             {
                 return;
             }
@@ -125,6 +125,10 @@ namespace Zennetec.Services.DmsService.FileSync.Application
                     continue;
                 }
 
+                // A trailing separator names the same folder, so it is dropped before the path is
+                // compared or stored.
+                var localRepoPath = Path.TrimEndingDirectorySeparator(dtoWithLocalPath.LocalRepoPath);
+
                 // Matches on RemoteFolderId, not on SettingsId, because a setting shown in the
                 // dialog can carry a SettingsId that was never saved.
                 var alreadyCreatedSettings = context.Settings.FirstOrDefault(x => x.RemoteFolderId == correspondingSetting.RemoteFolderId);
@@ -134,7 +138,7 @@ namespace Zennetec.Services.DmsService.FileSync.Application
                     correspondingSetting.ShouldAddRootFolder = addRootFolder;
                     // A new Guid is needed here; an unsaved setting has no id of its own yet.
                     correspondingSetting.SettingsId = Guid.NewGuid();
-                    correspondingSetting.LocalRepoPath = dtoWithLocalPath.LocalRepoPath;
+                    correspondingSetting.LocalRepoPath = localRepoPath;
                     correspondingSetting.IsNewSync = true;
                     context.Settings.Add(correspondingSetting);
                 }
@@ -142,13 +146,13 @@ namespace Zennetec.Services.DmsService.FileSync.Application
                 {
                     // The old path is recorded before it is overwritten so the files and recorded
                     // paths can be moved afterwards.
-                    if (alreadyCreatedSettings.LocalRepoPath != dtoWithLocalPath.LocalRepoPath)
+                    if (Path.TrimEndingDirectorySeparator(alreadyCreatedSettings.LocalRepoPath) != localRepoPath)
                     {
-                        settingsToMove.Add((alreadyCreatedSettings, alreadyCreatedSettings.LocalRepoPath, dtoWithLocalPath.LocalRepoPath));
+                        settingsToMove.Add((alreadyCreatedSettings, alreadyCreatedSettings.LocalRepoPath, localRepoPath));
                     }
 
                     alreadyCreatedSettings.ShouldAddRootFolder = addRootFolder;
-                    alreadyCreatedSettings.LocalRepoPath = dtoWithLocalPath.LocalRepoPath;
+                    alreadyCreatedSettings.LocalRepoPath = localRepoPath;
                     alreadyCreatedSettings.IsNewSync = false;
                     context.Settings.Update(alreadyCreatedSettings);
                 }
