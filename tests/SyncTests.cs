@@ -1,4 +1,5 @@
 using LibGit2Sharp;
+using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using System;
 using System.IO;
@@ -46,12 +47,14 @@ namespace Zennetec.Services.DmsService.FileSync.Tests
             await folders.DeleteFolder(TestSite.Reports);
             await documents.CreateDocument(added, TestSite.Drawings, "added.txt", TestSite.Project);
             await documents.CreateVersion(added, Guid.NewGuid(), site.TempFile("from the server"));
+            await documents.CreateVersion(TestSite.Readme, Guid.NewGuid(), site.TempFile("edited on the server"));
             await site.Sync();
 
             Assert.False(File.Exists(Path.Combine(local, "Drawings", "overview.txt")));
             Assert.False(Directory.Exists(Path.Combine(local, "Drawings", "Structural")));
             Assert.False(Directory.Exists(Path.Combine(local, "Reports")));
             Assert.Equal("from the server", File.ReadAllText(Path.Combine(local, "Drawings", "added.txt")));
+            Assert.Equal("edited on the server", File.ReadAllText(Path.Combine(local, "readme.txt")));
         }
 
         [Fact]
@@ -89,6 +92,28 @@ namespace Zennetec.Services.DmsService.FileSync.Tests
             Assert.NotNull((await folders.GetFolder(TestSite.Structural, true)).DeletedAt);
             Assert.True(File.Exists(Path.Combine(local, "NewFolder", "new2.txt")));
             Assert.Empty(Directory.GetFiles(local, "*-conflict-*", SearchOption.AllDirectories));
+
+            // Folders recorded here that the server never took are created there, parents first,
+            // once it can be reached again.
+            var lost = new Folder { FolderId = Guid.NewGuid(), Name = "Lost", Path = Path.Combine(local, "Lost"), ParentFolderId = TestSite.Project, ProjectId = TestSite.Project };
+            var inner = new Folder { FolderId = Guid.NewGuid(), Name = "Inner", Path = Path.Combine(lost.Path, "Inner"), ParentFolderId = lost.FolderId, ProjectId = TestSite.Project };
+            using (var context = new SyncContext())
+            {
+                lost.SettingId = inner.SettingId = context.Settings.Single().SettingsId;
+                context.Folders.AddRange(lost, inner);
+                context.SaveChanges();
+            }
+            Directory.CreateDirectory(inner.Path);
+            File.WriteAllText(Path.Combine(inner.Path, "new3.txt"), "in folders the server lost");
+            using (var offline = Example.Program.ComposeServices(new AuthSettings { DmsBaseUri = "http://127.0.0.1:1/", ProjectBaseUri = "http://127.0.0.1:1/", AuthorityUri = "http://127.0.0.1:1/" }))
+            {
+                await offline.GetRequiredService<SyncService>().PerformSync();
+            }
+            await site.Sync();
+
+            Assert.Null((await folders.GetFolder(lost.FolderId)).ParentFolderId);
+            Assert.Equal(lost.FolderId, (await folders.GetFolder(inner.FolderId)).ParentFolderId);
+            Assert.Equal("new3.txt", (await documents.GetDocumentsInFolder(inner.FolderId)).Single().Name);
         }
 
         [Fact]

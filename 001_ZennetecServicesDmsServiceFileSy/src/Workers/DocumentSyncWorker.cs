@@ -16,7 +16,7 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
     public class DocumentSyncWorker : BaseSyncWorker
     {
         private readonly IDocumentController _documentController;
-        private readonly Signature _author = new Signature("File Sync", "filesync@mail.example", DateTimeOffset.Now);
+        private Signature _author => new Signature("File Sync", "filesync@mail.example", DateTimeOffset.Now);
 
         public DocumentSyncWorker(ApplicationSettings settings, IDocumentController documentController) : base(settings)
         {
@@ -55,12 +55,12 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                                     Log.Warning($"Document name for version {document.VersionId} resolves outside folder {folder.Path}. Skipping document");
                                     continue;
                                 }
-                                //Skip downloading if the file already exists
-                                if (!File.Exists(documentPath))
+                                //Skip downloading if the file already exists, unless it still holds a known document's synced version
+                                if (!File.Exists(documentPath) || (existingDoc != null && IsUnaltered(setting, documentPath)))
                                 {
                                     Log.Debug($"Downloading document for version {document.VersionId} to {documentPath}");
-                                    await _documentController.DownloadDocument(document.DocumentId, document.VersionId, documentPath, _tokenSource.Token);
-                                    if (File.Exists(documentPath))
+                                    var downloaded = await _documentController.DownloadDocument(document.DocumentId, document.VersionId, documentPath, _tokenSource.Token);
+                                    if (downloaded && File.Exists(documentPath))
                                     {
                                         if (existingDoc == null)
                                         {
@@ -90,9 +90,9 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                                     }
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
-                                Log.Error($"Unable to download and save document for version {document.VersionId} to {documentPath}");
+                                Log.Error(ex, $"Unable to download and save document for version {document.VersionId} to {documentPath}");
                             }
                         }
                     }
@@ -122,7 +122,7 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
 
             var isSuccess = false;
 
-            var document = (await _documentController.GetDocumentsInFolder(folderId, _tokenSource.Token)).FirstOrDefault(x => x.Name == fileName && x.AmountOfVersions == 0 && !x.DeletedAt.HasValue);
+            var document = (await _documentController.GetDocumentsInFolder(folderId, _tokenSource.Token))?.FirstOrDefault(x => x.Name == fileName && x.AmountOfVersions == 0 && !x.DeletedAt.HasValue);
             if (document != null)
             {
                 // Document restored
@@ -137,13 +137,14 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
 
             if (isSuccess)
             {
-                if (await _documentController.CreateVersion(documentId, versionId, relativePath, _tokenSource.Token))
+                isSuccess = await _documentController.CreateVersion(documentId, versionId, relativePath, _tokenSource.Token);
+                if (isSuccess)
                 {
                     await RegisterDocument(context, settings, relativePath, documentId, versionId, folderId, DateTime.Now);
                 }
             }
 
-            return SyncResult.Ok;
+            return isSuccess ? SyncResult.Ok : SyncResult.RemoteError;
         }
 
         public async Task<SyncResult> CreateVersion(string filePath, SyncContext context, SyncSettings syncSetting)
@@ -169,7 +170,7 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                     String conflictDocName = $"{Path.GetFileNameWithoutExtension(remoteDocument.Name)}-conflict-{DateTime.Now:yyyyMMdd-HHmm}{Path.GetExtension(remoteDocument.Name)}";
                     var conflictPath = Path.Combine(Path.GetDirectoryName(filePath), conflictDocName);
                     await _documentController.DownloadDocument(remoteDocument.DocumentId, remoteDocument.VersionId, conflictPath, _tokenSource.Token);
-                    await RegisterConflict(document.DocumentId, document.LastVersionId, conflictPath);
+                    await RegisterConflict(document.DocumentId, remoteDocument.VersionId, conflictPath);
                     result = SyncResult.Conflict;
                 }
                 
@@ -212,6 +213,14 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                 baseFull += Path.DirectorySeparatorChar;
             }
             return Path.GetFullPath(filePath).StartsWith(baseFull, StringComparison.Ordinal);
+        }
+
+        private static bool IsUnaltered(SyncSettings syncSettings, string documentPath)
+        {
+            using (var repo = new LibGit2Sharp.Repository(syncSettings.LocalRepoPath))
+            {
+                return repo.RetrieveStatus(documentPath) == FileStatus.Unaltered;
+            }
         }
 
         private async Task RegisterConflict(Guid documentId, Guid versionId, string conflictPath)

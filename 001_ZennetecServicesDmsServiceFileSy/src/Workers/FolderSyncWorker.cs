@@ -222,8 +222,9 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
 
                     // This walks up from the path until it reaches a known folder or the repo
                     // root, collecting the unknown names leaf first. For repo "C:\r" and path
-                    // "C:\r\a\b" with nothing known, it collects ["b","a"].
-                    while (existingFolder == null && !current.Equals(target))
+                    // "C:\r\a\b" with nothing known, it collects ["b","a"]. The root is matched
+                    // without a trailing separator and case-insensitively, like the stored rows.
+                    while (existingFolder == null && !Path.TrimEndingDirectorySeparator(current).Equals(Path.TrimEndingDirectorySeparator(target), StringComparison.OrdinalIgnoreCase))
                     {
                         // Get the directory name
                         var directory = new DirectoryInfo(current);
@@ -280,15 +281,16 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                         if (remoteFolder == null)
                         {
                             Log.Debug($"Folder {existingFolder.FolderId} exists locally, but doesn't exist remotely so we will create it now.");
-                            List<Folder> foldersToCreate = new List<Folder>() { existingFolder };
+                            List<Folder> foldersToCreate = new List<Folder>();
                             Folder current = existingFolder;
                             // This follows ParentFolderId links up the local rows until no parent
-                            // row is found.
-                            while (current != null)
+                            // row is found or the project root row is reached, collecting each
+                            // folder that the server doesn't know.
+                            while (current != null && current.FolderId != current.ProjectId)
                             {
                                 var potentialParentFolder = context.Folders.FirstOrDefault(x => x.FolderId == current.ParentFolderId);
-                                var existsRemotely = await _folderController.GetFolder(existingFolder.FolderId, true);
-                                if (existsRemotely != null) foldersToCreate.Add(current);
+                                var existsRemotely = await _folderController.GetFolder(current.FolderId, true);
+                                if (existsRemotely == null) foldersToCreate.Add(current);
                                 current = potentialParentFolder;
                             }
 
@@ -300,7 +302,8 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                             foreach (var folder in foldersToCreate)
                             {
                                 Log.Debug($"Creating folder {folder.FolderId} remotely.");
-                                await _folderController.CreateFolder(folder.FolderId, folder.Name, folder.ParentFolderId, projectId, _tokenSource.Token);
+                                // A project's top-level folder is recorded under the project id but has no remote parent.
+                                await _folderController.CreateFolder(folder.FolderId, folder.Name, folder.ParentFolderId == projectId ? null : folder.ParentFolderId, projectId, _tokenSource.Token);
                             }
                         }
                         else if (remoteFolder != null && remoteFolder.DeletedAt != null)
