@@ -281,11 +281,11 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                         if (remoteFolder == null)
                         {
                             Log.Debug($"Folder {existingFolder.FolderId} exists locally, but doesn't exist remotely so we will create it now.");
-                            List<Folder> foldersToCreate = new List<Folder>();
-                            Folder current = existingFolder;
-                            // This follows ParentFolderId links up the local rows until no parent
-                            // row is found or the project root row is reached, collecting each
-                            // folder that the server doesn't know.
+                            List<Folder> foldersToCreate = new List<Folder>() { existingFolder };
+                            Folder current = context.Folders.FirstOrDefault(x => x.FolderId == existingFolder.ParentFolderId);
+                            // This follows ParentFolderId links up from the folder's parent until no
+                            // parent row is found or the project root row is reached, collecting
+                            // each ancestor that the server doesn't know.
                             while (current != null && current.FolderId != current.ProjectId)
                             {
                                 var potentialParentFolder = context.Folders.FirstOrDefault(x => x.FolderId == current.ParentFolderId);
