@@ -23,7 +23,7 @@ namespace Zennetec.Services.DmsService.FileSync.Helpers
 
             foreach (var folder in tree)
             {
-                selectedFolders.AddRange(_GetSelectedFolders(folder));
+                selectedFolders.AddRange(GetSelectedFolders(folder));
             }
             return selectedFolders;
         }
@@ -33,7 +33,7 @@ namespace Zennetec.Services.DmsService.FileSync.Helpers
         /// </summary>
         /// <param name="folder"></param>
         /// <returns></returns>
-        public static IEnumerable<FolderDto> _GetSelectedFolders(FolderDto folder)
+        public static IEnumerable<FolderDto> GetSelectedFolders(FolderDto folder)
         {
             var selectedFolders = new List<FolderDto>();
 
