@@ -155,11 +155,11 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
         internal async Task UpdateFoldersToSync(IEnumerable<SyncSettings> settings, SyncContext context)
         {
             if (settings == null) return;
-            List<Guid> currentSettigns = settings.Select(x => x.SettingsId).ToList();
-            List<Guid> updatedSettings = settings.Where(x => x.IsNewSync).Select(x => x.SettingsId).ToList();
+            List<Guid> currentSettings = settings.Select(x => x.SettingsId).ToList();
+            List<Guid> newSettings = settings.Where(x => x.IsNewSync).Select(x => x.SettingsId).ToList();
             // This removes rows whose setting is gone, and also rows whose setting is marked new,
             // so those folders are rebuilt from scratch.
-            var foldersToRemove = await context.Folders.Where(x => !currentSettigns.Contains(x.SettingId.Value) || updatedSettings.Contains(x.SettingId.Value)).ToListAsync();
+            var foldersToRemove = await context.Folders.Where(x => !currentSettings.Contains(x.SettingId.Value) || newSettings.Contains(x.SettingId.Value)).ToListAsync();
             foreach (var folder in foldersToRemove)
             {
                 await RemoveFolderFromContext(folder, context);
