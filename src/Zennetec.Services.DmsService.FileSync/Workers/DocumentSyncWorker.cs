@@ -192,8 +192,8 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
         public async Task<SyncResult> DeleteDocument(Document document)
         {
             Console.WriteLine($"Deleting document {document.DocumentId}");
-            bool needToDelete = await _documentController.DeleteDocument(document.DocumentId);
-            if (needToDelete)
+            bool deleted = await _documentController.DeleteDocument(document.DocumentId);
+            if (deleted)
             {
                 using(var context = new SyncContext())
                 {
@@ -202,7 +202,7 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                 }
             }
 
-            return needToDelete ? SyncResult.Ok : SyncResult.RemoteError; 
+            return deleted ? SyncResult.Ok : SyncResult.RemoteError; 
         }
 
         private static bool IsInsideFolder(string folderPath, string filePath)
