@@ -249,7 +249,7 @@ namespace Zennetec.Services.DmsService.FileSync.Workers
                     FolderId = folderId,
                     Name = documentName,
                     Path = documentPath,
-                    LastUpdated = lastUpdated.HasValue ? lastUpdated.GetValueOrDefault() : DateTime.Now
+                    LastUpdated = lastUpdated ?? DateTime.Now
                 });
 
                 if (repo.RetrieveStatus(documentPath) != FileStatus.Unaltered)
