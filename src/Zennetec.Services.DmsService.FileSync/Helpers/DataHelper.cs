@@ -8,17 +8,17 @@ namespace Zennetec.Services.DmsService.FileSync.Helpers
         public static string GetDataFolder()
         {
             //Folder location
-            var mydocs = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".prostream");
+            var dataFolder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".prostream");
 
             //Create folder if not exists
-            if (!System.IO.Directory.Exists(mydocs))
+            if (!Directory.Exists(dataFolder))
             {
                 // CreateDirectory also creates any missing parent folders; the Exists check only
                 // skips the call when the folder is already there.
-                System.IO.Directory.CreateDirectory(mydocs);
+                Directory.CreateDirectory(dataFolder);
             }
 
-            return mydocs;
+            return dataFolder;
         }
 
         /// <summary>
