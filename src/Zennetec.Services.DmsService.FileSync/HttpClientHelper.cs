@@ -10,11 +10,11 @@ using Polly.Retry;
 using System.Net.Http;
 using System.Reflection;
 
-/// <summary>
-/// Helper class for registering HttpClients and PollyPolicies
-/// </summary>
 namespace Zennetec.Services.DmsService.FileSync
 {
+    /// <summary>
+    /// Helper class for registering HttpClients and PollyPolicies
+    /// </summary>
     public static class HttpClientHelper
     {
         public static IServiceCollection RegisterHttpClients(this IServiceCollection services, AuthSettings settings)
@@ -42,7 +42,7 @@ namespace Zennetec.Services.DmsService.FileSync
             return services;
         }
 
-        private static void ConfigureHttpClient(System.Net.Http.HttpClient client, string baseUri)
+        private static void ConfigureHttpClient(HttpClient client, string baseUri)
         {
             client.BaseAddress = new Uri(baseUri);
             var userAgentHeader = new ProductInfoHeaderValue(new ProductHeaderValue("ProstreamSync", Assembly.GetExecutingAssembly().GetName().Version.ToString()));
