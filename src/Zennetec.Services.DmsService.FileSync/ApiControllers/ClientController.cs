@@ -19,7 +19,7 @@ namespace Zennetec.Services.DmsService.FileSync.ApiControllers
         {
             // The values are put into the query string without escaping, so a version or platform
             // containing reserved characters such as & would change the query.
-            return base.GetRequest<ClientVersion>(ClientApiPrefix + $"version?currentVersion={currentVersion}&platform={platform}");
+            return GetRequest<ClientVersion>(ClientApiPrefix + $"version?currentVersion={currentVersion}&platform={platform}");
         }
     }
 }
