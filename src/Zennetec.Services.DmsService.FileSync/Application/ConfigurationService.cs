@@ -308,7 +308,7 @@ namespace Zennetec.Services.DmsService.FileSync.Application
                     {
                         var isSubfolder = DataHelper.IsSubfolder(oldPath, newPath);
                         // When the target lies inside the source, the target is passed along,
-                        // apparently so removal does not delete the freshly copied data.
+                        // so removal does not delete the freshly copied data.
                         DataHelper.RemoveFolder(oldPath, isSubfolder ? newPath : null);
                     }
                     catch (Exception) { }
